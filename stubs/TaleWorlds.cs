@@ -150,8 +150,9 @@ namespace TaleWorlds.MountAndBlade
 
 		public void StartGame(GameType gameType)
 		{
+			var game = new Game(gameType);
 			starter = gameType is Campaign ? new CampaignGameStarter() : (IGameStarter)new BasicGameStarter();
-			subModules.ForEach(subModule => subModule.OnGameStart(new Game(gameType), starter));
+			subModules.ForEach(subModule => subModule.OnGameStart(game, starter));
 		}
 
 		public void Tick(float dt)
