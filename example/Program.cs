@@ -28,7 +28,8 @@ public class GamePart
 	public GamePart(bool campaign)
 	{
 		this.campaign = campaign;
-		string Value(string name) => XElement.Load(Path.Combine(AppContext.BaseDirectory, "SubModule.xml")).Descendants(name).First().Attribute("value")!.Value;
+		XElement subModule = XElement.Load(Path.Combine(AppContext.BaseDirectory, "SubModule.xml"));
+		string Value(string name) => subModule.Descendants(name).First().Attribute("value")!.Value;
 		Type type = System.Reflection.Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, Value("DLLName"))).GetType(Value("SubModuleClassType"))!;
 		module.LoadSubModule(new BannerLibSubModule());
 		module.LoadSubModule((MBSubModuleBase)Activator.CreateInstance(type)!);
