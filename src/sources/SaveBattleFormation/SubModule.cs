@@ -212,16 +212,14 @@ namespace SaveBattleFormation
 			}
 
 			Vec2 position = playerPos2 + normalized * distance;
-			var vec = new Vec3(position, vec3.z);
-			return new WorldPosition(Mission.Current.Scene, vec);
+			return new WorldPosition(Mission.Current.Scene, new Vec3(position, vec3.z));
 		}
 
 		private WorldPosition GetWorldPositionToMoveTo(Agent mainAgent, Vec2 dir, float distance)
 		{
 			Vec3 vec3 = mainAgent.Position;
 			Vec2 position = vec3.AsVec2 + dir * distance;
-			var vec = new Vec3(position, vec3.z);
-			return new WorldPosition(Mission.Current.Scene, vec);
+			return new WorldPosition(Mission.Current.Scene, new Vec3(position, vec3.z));
 		}
 
 		internal static void TogglePressed()
