@@ -192,11 +192,11 @@ namespace SaveBattleFormation
 
 		private WorldPosition GetWorldPositionToMoveTo(Agent mainAgent, Formation formation, int i)
 		{
-			Vec3 vec3 = mainAgent.Position;
-			Vec2 playerPos2 = vec3.AsVec2;
-			Vec2 subbed = formation.CurrentPosition - playerPos2;
-			Vec2 normalized = subbed.Normalized();
-			float distance = subbed.Length;
+			Vec3 playerPos = mainAgent.Position;
+			Vec2 playerPos2 = playerPos.AsVec2;
+			Vec2 offset = formation.CurrentPosition - playerPos2;
+			Vec2 normalized = offset.Normalized();
+			float distance = offset.Length;
 
 			if (SyncBehavior.Instance == null)
 			{
@@ -212,14 +212,14 @@ namespace SaveBattleFormation
 			}
 
 			Vec2 position = playerPos2 + normalized * distance;
-			return new WorldPosition(Mission.Current.Scene, new Vec3(position, vec3.z));
+			return new WorldPosition(Mission.Current.Scene, new Vec3(position, playerPos.z));
 		}
 
 		private WorldPosition GetWorldPositionToMoveTo(Agent mainAgent, Vec2 dir, float distance)
 		{
-			Vec3 vec3 = mainAgent.Position;
-			Vec2 position = vec3.AsVec2 + dir * distance;
-			return new WorldPosition(Mission.Current.Scene, new Vec3(position, vec3.z));
+			Vec3 playerPos = mainAgent.Position;
+			Vec2 position = playerPos.AsVec2 + dir * distance;
+			return new WorldPosition(Mission.Current.Scene, new Vec3(position, playerPos.z));
 		}
 
 		internal static void TogglePressed()
