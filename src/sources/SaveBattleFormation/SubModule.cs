@@ -82,10 +82,10 @@ namespace SaveBattleFormation
 					}
 
 					string formationsString = string.Empty;
-					IEnumerable<Formation?> enumerable = playerTeam.Formations;
-					for (int i = enumerable.Count(), index = 0; index < i; index++)
+					IEnumerable<Formation?> teamFormations = playerTeam.Formations;
+					for (int count = teamFormations.Count(), index = 0; index < count; index++)
 					{
-						Formation? formation = enumerable.ElementAt(index);
+						Formation? formation = teamFormations.ElementAt(index);
 						if (formation != null && playerTeam.PlayerOrderController.SelectedFormations.Contains(formation) &&
 						    formation.MovementOrder != null)
 						{
@@ -121,7 +121,7 @@ namespace SaveBattleFormation
 
 			IEnumerable<Formation?>? formations = mainAgent.Team.Formations;
 
-			for (int index = 0, i = formations.Count(); index < i; index++)
+			for (int index = 0, count = formations.Count(); index < count; index++)
 			{
 				Formation? formation = formations.ElementAt(index);
 				if (formation == null)
